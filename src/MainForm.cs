@@ -95,9 +95,11 @@ namespace DALVONOR.VoteTool
             {
                 using (RegistryKey k = OpenReg())
                 {
-                    _txtGame.Text = (string)(k.GetValue("game_id") ?? "");
+                    // game id last: setting it saves the state
+                    string game = (string)(k.GetValue("game_id") ?? "");
                     _txtCode.Text = (string)(k.GetValue("code") ?? "");
                     _chkAuto.Checked = Convert.ToInt32(k.GetValue("auto", 1)) == 1;
+                    _txtGame.Text = game;
                 }
             }
             catch { }
