@@ -36,7 +36,7 @@ namespace DALVONOR.VoteTool
         private int _today = -1, _cap = -1;
         private string _lastVerified = "0";
 
-        // Thai 3-step flow
+        // 3-step flow
         private bool _voted;
         private bool _verified;
         private bool _readyNotified;
