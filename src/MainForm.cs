@@ -57,6 +57,7 @@ namespace DALVONOR.VoteTool
             BuildTray();
             RestoreState();
             LoadVotePage();
+            CreateHandle(); // the answers below come back through BeginInvoke
             RefreshStatus();
             RefreshStats();
         }
