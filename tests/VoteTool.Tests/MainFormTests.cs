@@ -107,6 +107,7 @@ namespace DALVONOR.VoteTool.Tests
                 Assert.Contains("คูลดาวน์ 0:0", Text(f, "_lblInfo"));
                 WaitFor(delegate() { return Text(f, "_lblStatus").StartsWith(Ready); }, "ready notice");
                 Assert.Contains("พร้อมโหวตรอบใหม่", Text(f, "_lblInfo"));
+                System.Threading.Thread.Sleep(2000); // the tool counts down in whole-second ticks and the site in whole seconds: either may be a second early
             }
             Verify(f, NewCode());
             WaitFor(delegate() { return Text(f, "_lblInfo").Contains("ครบโควต้าวันนี้"); }, "cooldown end at the cap");

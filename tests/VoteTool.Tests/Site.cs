@@ -85,6 +85,7 @@ namespace DALVONOR.VoteTool.Tests
         public static MainForm Open()
         {
             MainForm f = new MainForm();
+            Thread.Sleep(500); // the start-up answers come back before the form is shown
             f.Show();
             WaitFor(delegate()
             {
